@@ -135,15 +135,17 @@ namespace RP6FlashLibrary
                     for (int i = 0; i < record[0]; i++)
                     {
                         int pageAddress = (address + i) / PageSize * PageSize;
-                        if (!pages.ContainsKey(pageAddress))
+                        byte[] page;
+                        if (!pages.TryGetValue(pageAddress, out page))
                         {
-                            pages[pageAddress] = new byte[PageSize];
+                            page = new byte[PageSize];
                             for (int j = 0; j < PageSize; j++)
                             {
-                                pages[pageAddress][j] = 0xFF;
+                                page[j] = 0xFF;
                             }
+                            pages[pageAddress] = page;
                         }
-                        pages[pageAddress][address + i - pageAddress] = record[4 + i];
+                        page[address + i - pageAddress] = record[4 + i];
                     }
                 }
             }
