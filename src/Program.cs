@@ -37,6 +37,8 @@ namespace RP6FlashWriterC
         {
             Stopwatch st = new Stopwatch();
             st.Start();
+            // Stays 1 unless the upload succeeds, so calling scripts see a failed run.
+            int exitCode = 1;
 
             WriteHeader();
 
@@ -105,10 +107,11 @@ namespace RP6FlashWriterC
                         // the success lines below only run when Upload did not throw an
                         // RP6Exception. Any other exception type is not caught and ends the
                         // process without the pause.
-                        ExitProgram();
+                        ExitProgram(1);
                     }
                     Console.WriteLine("Upload successful!");
                     FileLogger.Log("Upload successful");
+                    exitCode = 0;
                     // The stopwatch was started at the top of Main, so this duration includes
                     // config loading, port opening and the board search, not only the upload.
                     Console.WriteLine("Duration: {0}ms", st.ElapsedMilliseconds);
@@ -123,7 +126,7 @@ namespace RP6FlashWriterC
             Console.WriteLine("Press any key to continue...");
             // Waits for Enter, unlike ExitProgram, which waits for any single key.
             Console.ReadLine();
-            Environment.Exit(0);
+            Environment.Exit(exitCode);
         }
 
         /// <summary>
@@ -276,6 +279,7 @@ namespace RP6FlashWriterC
             {
                 Console.WriteLine("Error while saving settings!");
                 FileLogger.Log("Error while saving settings: " + exc.Message);
+                ExitProgram(1);
             }
         }
         /// <summary>
@@ -327,12 +331,13 @@ namespace RP6FlashWriterC
         {
             Console.WriteLine("ERROR: Parameter corrupt: {0} {1}", argument, param);
             FileLogger.Log(String.Format("ERROR: Parameter corrupt: {0} {1}", argument, param));
-            ShowHelp();
+            ShowHelp(1);
         }
         /// <summary>
         /// Open and show help-file
         /// </summary>
-        static void ShowHelp()
+        /// <param name="exitCode">Exit code of the process</param>
+        static void ShowHelp(int exitCode = 0)
         {
             Console.WriteLine("Opening Help...");
             // Looked up relative to the current working directory, unlike the config and log
@@ -351,7 +356,7 @@ namespace RP6FlashWriterC
             {
                 Console.WriteLine("No help-file found...");
             }
-            ExitProgram();
+            ExitProgram(exitCode);
         }
         /// <summary>
         /// Writing current settings to console
@@ -414,11 +419,12 @@ namespace RP6FlashWriterC
         /// <summary>
         /// Wait for Keypress and exit
         /// </summary>
-        static void ExitProgram()
+        /// <param name="exitCode">Exit code of the process</param>
+        static void ExitProgram(int exitCode = 0)
         {
             Console.WriteLine("Press any key to continue...");
             Console.ReadKey();
-            Environment.Exit(0);
+            Environment.Exit(exitCode);
         }
         #endregion
     }

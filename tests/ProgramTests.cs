@@ -17,6 +17,8 @@ namespace RP6FlashWriterC.Tests
         static readonly string Stubs = Path.GetFullPath(Path.Combine(OutDir, "../../../../stubs"));
         // Under Mono the program's AppPath is the runtime's folder, as it is for this process.
         static readonly string AppPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+        // Exit code of the last Run
+        static int exitCode;
 
         /// <summary>
         /// Runs the program as a user does, in its output folder with stdin closed
@@ -35,6 +37,7 @@ namespace RP6FlashWriterC.Tests
                 p.StandardInput.Close();
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
+                exitCode = p.ExitCode;
                 return output;
             }
         }
@@ -121,12 +124,14 @@ namespace RP6FlashWriterC.Tests
             string output = Run(args);
             Assert.Contains(error, output);
             Assert.Contains("Opening Help...", output);
+            Assert.Equal(1, exitCode);
         }
 
         [Fact]
         public void MissingFileIsReportedAndLogged()
         {
             Assert.Contains("ERROR: File not found: nothere.hex", Run("-f", "nothere", "-debuglevel", "1"));
+            Assert.Equal(1, exitCode);
             string log = File.ReadAllText(Path.Combine(AppPath, "rp6flashwriter.log"));
             Assert.Contains("Checking settings...", log);
             Assert.Contains("ERROR: File not found: nothere.hex", log);
@@ -172,6 +177,7 @@ namespace RP6FlashWriterC.Tests
             Assert.Contains("Board: RP6 Base", output);
             Assert.Contains("Version: 1.0", output);
             Assert.Contains("Upload successful!", output);
+            Assert.Equal(0, exitCode);
             byte[] flash = File.ReadAllBytes(image);
             Assert.Equal(first, flash.Take(16));
             Assert.Equal(second, flash.Skip(0x78).Take(16));
@@ -192,6 +198,7 @@ namespace RP6FlashWriterC.Tests
             }
             Assert.Contains(error, output);
             Assert.Contains("Upload failed!", output);
+            Assert.Equal(1, exitCode);
         }
 
         [Fact]
@@ -204,6 +211,7 @@ namespace RP6FlashWriterC.Tests
                 output = Run("-f", HexFile("silent", Record(0, 1)), "-p", "/dev/ttyUSB94", "-debuglevel", "1");
             }
             Assert.Contains("ERROR: RP6 not found!", output);
+            Assert.Equal(1, exitCode);
         }
     }
 }
