@@ -144,9 +144,9 @@ namespace RP6FlashWriterC
                     string s = sr.ReadToEnd();
                     // Empty lines are dropped; Trim removes the '\r' left by the "\r\n" line
                     // endings that SaveParametersToConfig writes.
-                    foreach (string i in s.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (string line in s.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        string cur = i.Trim();
+                        string cur = line.Trim();
                         // Keys are matched case-insensitively, values are taken as written.
                         // Unknown keys are ignored. A known key without '=' makes d[1] throw, and
                         // a bad number or boolean makes Parse throw; either aborts the rest of the
@@ -181,7 +181,7 @@ namespace RP6FlashWriterC
                 }
             }
         }
-        static void RP6FlashLib_ProgressChanged(float obj)
+        static void RP6FlashLib_ProgressChanged(float percent)
         {
             // The spinner is only drawn at debuglevel 0, because at higher levels debug messages
             // are printed on new lines and would break the in-place cursor rewind.
@@ -190,9 +190,9 @@ namespace RP6FlashWriterC
                 Progress();
             }
         }
-        static void RP6FlashLib_DebugMessage(string obj)
+        static void RP6FlashLib_DebugMessage(string message)
         {
-            Console.WriteLine(obj);
+            Console.WriteLine(message);
         }
         /// <summary>
         /// Parse Commandline parameters
@@ -347,9 +347,9 @@ namespace RP6FlashWriterC
                 // Splitting only on '\n' leaves any '\r' at line ends, which is harmless for
                 // console output.
                 String[] help = new StreamReader(helpFile).ReadToEnd().Split('\n');
-                foreach (String i in help)
+                foreach (String line in help)
                 {
-                    Console.WriteLine(i);
+                    Console.WriteLine(line);
                 }
             }
             else
